@@ -196,13 +196,13 @@ namespace WELDETEC
             Spawns.Tick(Host);
             Safe("peak safezone", PeakZone.Tick);
             // Runs on every machine in every scene, host or not.
-            Safe("debugger", delegate { Selftest.Tick(); });
+            Safe("debugger", delegate { Dbg.Tick(); });
             // Everything below runs on the host only.
             if (!Host) return;
             bool running = InGame();
             if (running)
             {
-                Safe("selftest", delegate { Selftest.Tick(); });
+                Safe("selftest", delegate { Dbg.SelfTest(); });
                 Safe("caches", CheckSegment);
             }
             // Clearing _ready means that on re-entry the first roll is a full interval away, not

@@ -19,6 +19,8 @@ namespace WELDETEC
             return go;
         }
 
+        protected static GameObject Net(string prefab, Vector3 pos) => Net(prefab, pos, Quaternion.identity);
+
         protected static Vector3 Head(Character c) { Transform h = Scouts.Part(c, BodypartType.Head); return h != null ? h.position : c.Center; }
         protected static Vector3 Torso(Character c) { Transform t = Scouts.Part(c, BodypartType.Torso); return t != null ? t.position : c.Center; }
 
@@ -358,7 +360,7 @@ namespace WELDETEC
                 {
                     if (!StillFor(target)) return;
                     // With Both, each spawn picks away or toward with even odds.
-                    bool away = type == GhostType.Away || (type == GhostType.Both && UnityEngine.Random.value < 0.5f);
+                    bool away = type == GhostType.Chaser || (type == GhostType.Both && UnityEngine.Random.value < 0.5f);
                     Vector3 head = Head(target);
                     Vector3 dir = Look(target, true);
                     if (k > 0) dir = Quaternion.Euler(0f, UnityEngine.Random.Range(-90f, 90f), 0f) * dir;
