@@ -45,6 +45,7 @@ namespace WELDETEC.Tests
         // Fresh scene, default settings, the plug-in past its first frame in it.
         public static MapHandler Scene()
         {
+            foreach (Chaos c in All) c.Despawn();
             foreach (var f in typeof(S).GetFields(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic))
             {
                 if (f.GetValue(null) is ConfigEntryBase e) e.BoxedValue = e.DefaultValue;
