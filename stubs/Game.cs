@@ -80,7 +80,12 @@ public class CharacterData
     public float sinceGrounded, myersDistance;
     public float fallSeconds, shake;
     public readonly List<string> eaten = new List<string>();
-    public void SetSkeleton(bool skeleton) => isSkeleton = skeleton;
+    internal Character character;
+    public void SetSkeleton(bool skeleton)
+    {
+        isSkeleton = skeleton;
+        Console.WriteLine("[game] " + character.name + (skeleton ? " is a skeleton" : " is no longer a skeleton"));
+    }
 }
 
 public class CharacterInput { public bool useSecondaryIsPressed; }
@@ -130,6 +135,7 @@ public class Character : MonoBehaviour
 
     private void Awake()
     {
+        data.character = this;
         refs.view = GetComponent<PhotonView>() ?? gameObject.AddComponent<PhotonView>();
         Rigidbody body = gameObject.AddComponent<Rigidbody>();
         gameObject.AddComponent<Collider>();
@@ -230,7 +236,13 @@ public class BreakableBridge : MonoBehaviour
 public class RemoveAfterSeconds : MonoBehaviour
 {
     public float seconds = 10f;
-    private void Update() { seconds -= Time.deltaTime; if (seconds <= 0f) Destroy(gameObject); }
+    private void Update()
+    {
+        seconds -= Time.deltaTime;
+        if (seconds > 0f) return;
+        if (GetComponent<PhotonView>() != null) PhotonNetwork.Destroy(gameObject);
+        else Destroy(gameObject);
+    }
 }
 
 // ---------------- items ----------------
