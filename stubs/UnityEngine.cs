@@ -79,8 +79,7 @@ namespace UnityEngine
         }
 
         public GameObject gameObject => this;
-        public bool activeSelf => _active;
-        public bool activeInHierarchy => _active && !Dead && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public bool activeInHierarchy => _active && !Dead;
         public void SetActive(bool on) => _active = on;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -96,18 +95,8 @@ namespace UnityEngine
 
         public T GetComponent<T>() where T : class { foreach (Component c in components) if (c is T t && c) return t; return null; }
         public T[] GetComponents<T>() where T : class { var l = new List<T>(); foreach (Component c in components) if (c is T t && c) l.Add(t); return l.ToArray(); }
-        public T GetComponentInChildren<T>(bool includeInactive = false) where T : class
-        {
-            if (!includeInactive && !activeInHierarchy) return null;
-            T mine = GetComponent<T>();
-            if (mine != null) return mine;
-            foreach (Transform child in transform.children)
-            {
-                T found = child.gameObject.GetComponentInChildren<T>(includeInactive);
-                if (found != null) return found;
-            }
-            return null;
-        }
+        // Objects here have no children, so this looks at the object itself.
+        public T GetComponentInChildren<T>(bool includeInactive = false) where T : class => includeInactive || activeInHierarchy ? GetComponent<T>() : null;
 
         // Runs the named method on every behaviour of this object that has it, as the engine's message.
         public void SendMessage(string methodName, object value = null)
@@ -117,11 +106,9 @@ namespace UnityEngine
 
         internal void Kill()
         {
-            foreach (Transform child in transform.children.ToArray()) Destroy(child.gameObject);
             foreach (Component c in components.ToArray()) Loop.Send(c, "OnDestroy");
             destroyed = true;
             Live.Remove(this);
-            if (transform.parent != null) transform.parent.children.Remove(transform);
         }
     }
 
@@ -152,15 +139,7 @@ namespace UnityEngine
         public Vector3 position;
         public Quaternion rotation = Quaternion.identity;
         public Vector3 localScale = new Vector3(1f, 1f, 1f);
-        public Transform parent { get; private set; }
-        internal readonly List<Transform> children = new List<Transform>();
         public Vector3 forward => rotation * Vector3.forward;
-        public void SetParent(Transform p)
-        {
-            if (parent != null) parent.children.Remove(this);
-            parent = p;
-            if (p != null) p.children.Add(this);
-        }
     }
 
     public static class Time
@@ -425,7 +404,7 @@ namespace UnityEngine.SceneManagement
         public static void LoadScene(string sceneName)
         {
             foreach (GameObject go in GameObject.Live.ToArray())
-                if (!go.keep && go.transform.parent == null) Object.Destroy(go);
+                if (!go.keep) Object.Destroy(go);
             _active = new Scene { name = sceneName };
         }
     }

@@ -124,8 +124,10 @@ namespace WELDETEC.Tests
             S.TorTarget.Value = TornadoTarget.Luggage;
             S.TorSpeed.Value = 2f;
             Game.Start("Tornado");
-            Loop.Run(2f);
+            Loop.Frame();
             Tornado ours = Object.FindAnyObjectByType<Tornado>();
+            ours.transform.position = R.TornadoPos(ours) = new Vector3(100f, 0f, -250f);
+            Loop.Run(2f);
             Assert.NotNull(ours.target.GetComponent<Luggage>());
             Assert.InRange(R.TornadoVel(ours).magnitude, 29.5f, 30.5f);
 
