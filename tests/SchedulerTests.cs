@@ -29,6 +29,11 @@ namespace WELDETEC.Tests
             Assert.Equal(0, Game.Count(Game.Since(mark), "RPCA_Fall"));
             Loop.Run(0.5f);
             Assert.True(Game.Count(Game.Since(mark), "RPCA_Fall") > 0);
+            mark = Game.Mark();
+            Loop.Run(4.5f);
+            Assert.Equal(0, Game.Count(Game.Since(mark), "RPCA_Fall"));
+            Loop.Run(0.5f);
+            Assert.True(Game.Count(Game.Since(mark), "RPCA_Fall") > 0);
 
             Game.Scene();
             S.Enabled.Value = false;
