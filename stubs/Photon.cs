@@ -117,8 +117,6 @@ namespace Photon.Pun
             return true;
         }
 
-        public static bool LeaveRoom() { InRoom = false; Trace("left the room"); return true; }
-
         public static GameObject Instantiate(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)
         {
             GameObject go = PrefabTable.Create(prefabName, position, rotation);

@@ -3,15 +3,13 @@ using System.Linq;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
+using static WELDETEC.Tests.Game;
 
 namespace WELDETEC.Tests
 {
     [Collection("game")]
     public class ChaosRuleTests
     {
-        private static Character Host => Game.Scout("Host");
-        private static Character Sam => Game.Scout("Sam");
-        private static Character Alex => Game.Scout("Alex");
 
         [Fact]
         public void AStartIsRefusedWhenThereIsNothingToDoIt()

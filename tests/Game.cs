@@ -6,7 +6,6 @@ using System.Text;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using WELDETEC.Example;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -32,8 +31,8 @@ namespace WELDETEC.Tests
             // A user's edit outside the range, read back at load.
             Directory.CreateDirectory(Path.GetDirectoryName(CfgPath));
             File.WriteAllText(CfgPath, "[General]\nChaos Interval Min (s) = 1\nChaos per Roll Max = 9\n");
-            Host.JoinRoom();
-            Host.LoadPlugin();
+            Example.Host.JoinRoom();
+            Example.Host.LoadPlugin();
             LoadLog = _out.ToString();
             FirstCfg = File.ReadAllText(CfgPath);
         }
@@ -41,6 +40,9 @@ namespace WELDETEC.Tests
         internal static List<Chaos> All => Traverse.Create(Plugin.Instance).Field<List<Chaos>>("_chaos").Value;
         internal static Chaos Get(string name) => All.Single(c => c.Name == name);
         public static Character Scout(string name) => Character.AllCharacters.Single(c => c.name == name);
+        public static Character Host => Scout("Host");
+        public static Character Sam => Scout("Sam");
+        public static Character Alex => Scout("Alex");
 
         // Fresh scene, default settings, the plug-in past its first frame in it.
         public static MapHandler Scene()
@@ -51,7 +53,7 @@ namespace WELDETEC.Tests
                 if (f.GetValue(null) is ConfigEntryBase e) e.BoxedValue = e.DefaultValue;
                 if (f.GetValue(null) is ChaosCfg c) foreach (ConfigEntryBase x in new ConfigEntryBase[] { c.Enabled, c.Weight, c.AllowSimultaneous }) x.BoxedValue = x.DefaultValue;
             }
-            MapHandler map = Host.BuildScene("Run " + ++_scenes);
+            MapHandler map = Example.Host.BuildScene("Run " + ++_scenes);
             Loop.Frame();
             Loop.Frame();
             return map;
@@ -61,10 +63,10 @@ namespace WELDETEC.Tests
         public static string Since(int mark) => _out.ToString(mark, _out.Length - mark);
         public static int Count(string log, string part) => log.Split('\n').Count(l => l.Contains(part));
 
-        // Only this chaos may start.
-        public static void Only(string name)
+        // Only these chaos may start.
+        public static void Only(params string[] names)
         {
-            foreach (Chaos c in All) c.Cfg.Enabled.Value = c.Name == name;
+            foreach (Chaos c in All) c.Cfg.Enabled.Value = names.Contains(c.Name);
         }
 
         public static bool Start(string name)

@@ -1,14 +1,13 @@
 using Photon.Pun;
 using UnityEngine;
 using Xunit;
+using static WELDETEC.Tests.Game;
 
 namespace WELDETEC.Tests
 {
     [Collection("game")]
     public class HookRuleTests
     {
-        private static Character Host => Game.Scout("Host");
-        private static Character Sam => Game.Scout("Sam");
 
         [Fact]
         public void ForcesAreCappedPerTickAndAgainstTheLightestBodypart()

@@ -2,6 +2,7 @@ using System.Linq;
 using Photon.Pun;
 using UnityEngine;
 using Xunit;
+using static WELDETEC.Tests.Game;
 
 namespace WELDETEC.Tests
 {
@@ -9,9 +10,6 @@ namespace WELDETEC.Tests
     [Collection("game")]
     public class HookTests
     {
-        private static Character Host => Game.Scout("Host");
-        private static Character Sam => Game.Scout("Sam");
-        private static Character Alex => Game.Scout("Alex");
         private const string Push = "RPCA_AddForceToBodyPart";
 
         private static string Explode(string name, Vector3 at)

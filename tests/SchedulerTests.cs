@@ -13,10 +13,6 @@ namespace WELDETEC.Tests
     {
         private static bool Roll() => Traverse.Create(Plugin.Instance).Method("Roll").GetValue<bool>();
         private static List<string> Running() => Game.All.Where(c => c.IsRunning).Select(c => c.Name).ToList();
-        private static void OnlyGreens(params string[] names)
-        {
-            foreach (Chaos c in Game.All) c.Cfg.Enabled.Value = names.Contains(c.Name);
-        }
 
         [Fact]
         public void AfterTheHoldARollEveryIntervalStartsChaos_AndNoneWhenSwitchedOff()
@@ -63,7 +59,7 @@ namespace WELDETEC.Tests
         public void ARollStartsTheCountItDraws()
         {
             Game.Scene();
-            OnlyGreens("Earthquake", "Swap Places", "Skeleton", "Treats");
+            Game.Only("Earthquake", "Swap Places", "Skeleton", "Treats");
             S.PerRollMin.Value = S.PerRollMax.Value = 2;
             Assert.True(Roll());
             Assert.Equal(2, Running().Count);
@@ -73,7 +69,7 @@ namespace WELDETEC.Tests
         public void TheDrawFollowsTheWeights_AndWeightZeroIsNeverDrawn()
         {
             Game.Scene();
-            OnlyGreens("Earthquake", "Swap Places", "Treats");
+            Game.Only("Earthquake", "Swap Places", "Treats");
             S.PerRollMin.Value = S.PerRollMax.Value = 1;
             S.Eq.Weight.Value = 9f; S.Swp.Weight.Value = 1f; S.Tre.Weight.Value = 0f;
             var picks = new Dictionary<string, int> { ["Earthquake"] = 0, ["Swap Places"] = 0 };
@@ -91,7 +87,7 @@ namespace WELDETEC.Tests
         public void ARollOfThreeStartsARedFirst_WaitsForARunningRed_ThenGoesOnWithoutIt()
         {
             Game.Scene();
-            OnlyGreens("Dynamite Rain", "Earthquake", "Swap Places", "Skeleton");
+            Game.Only("Dynamite Rain", "Earthquake", "Swap Places", "Skeleton");
             S.PerRollMin.Value = S.PerRollMax.Value = 3;
             Assert.True(Roll());
             Assert.Equal(3, Running().Count);
@@ -99,7 +95,7 @@ namespace WELDETEC.Tests
 
             Game.Scene();
             S.Enabled.Value = false;
-            OnlyGreens("Banana Rain", "Earthquake", "Swap Places", "Skeleton");
+            Game.Only("Banana Rain", "Earthquake", "Swap Places", "Skeleton");
             S.PerRollMin.Value = S.PerRollMax.Value = 3;
             S.BanLifetime.Value = 300f;
             Game.Start("Banana Rain");
@@ -127,7 +123,7 @@ namespace WELDETEC.Tests
             S.Swp.AllowSimultaneous.Value = false;
             Assert.False(Plugin.Fits(eq, active));
 
-            OnlyGreens("Earthquake", "Swap Places");
+            Game.Only("Earthquake", "Swap Places");
             Game.Start("Swap Places");
             Assert.False(Roll());
             Assert.False(Game.Get("Earthquake").IsRunning);
