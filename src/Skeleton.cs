@@ -16,6 +16,7 @@ internal class Skeleton : DoggyChaos
     /// </summary>
     private readonly List<Character> _turned = new();
     private float _until;
+    private int _wave;
 
     public override bool IsRunning => Time.time < _until;
 
@@ -57,8 +58,9 @@ internal class Skeleton : DoggyChaos
         _until = Time.time + dur;
 
         // Cure is scheduled with the same dur that sets _until, so the cure and IsRunning end
-        // together.
-        Spawns.After(dur, Cure);
+        // together. A cure left queued by a wave that was ended early skips any later wave.
+        int wave = ++_wave;
+        Spawns.After(dur, () => { if (wave == _wave) Cure(); });
         return true;
     }
 

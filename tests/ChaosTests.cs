@@ -255,6 +255,15 @@ namespace WELDETEC.Tests
             Assert.True(Game.Scout("Alex").data.isSkeleton);
             Game.RunUntilOver(Game.Get("Skeleton"), 10f);
             Assert.All(Character.AllCharacters, c => Assert.False(c.data.isSkeleton));
+
+            // A wave ended early leaves its cure queued; that cure must not end the next wave.
+            Game.Start("Skeleton");
+            Game.Get("Skeleton").Despawn();
+            S.SkeMin.Value = S.SkeMax.Value = 10f;
+            Game.Start("Skeleton");
+            Loop.Run(7f);
+            Assert.True(Game.Alex.data.isSkeleton);
+            Assert.True(Game.Get("Skeleton").IsRunning);
         }
     }
 }
