@@ -42,15 +42,12 @@ namespace WELDETEC
         // Instantiate a networked object so it exists on every client (PhotonNetwork.Instantiate).
         protected static GameObject Net(string prefab, Vector3 pos, Quaternion rot)
         {
-            GameObject go = null;
             // Never let a junk position explode the server (see Scouts.Sane).
             if (!Scouts.Sane(pos)) return null;
             // Any exception from Instantiate becomes null, so callers only ever have to check for
             // null.
-            try { go = PhotonNetwork.Instantiate(prefab, pos, rot, 0); }
+            try { return PhotonNetwork.Instantiate(prefab, pos, rot, 0); }
             catch (Exception) { return null; }
-            if (go == null) return null;
-            return go;
         }
 
         /// <summary>
@@ -58,8 +55,7 @@ namespace WELDETEC
         /// </summary>
         protected bool Spawned(GameObject go)
         {
-            if (go == null) return false;
-            return true;
+            return go != null;
         }
 
         // ---- helpers ----
@@ -125,10 +121,9 @@ namespace WELDETEC
             var targets = PerScout(scouts, S.DynAmount.Value, Spawns.Free());
             if (targets.Count <= 0) { why = "object limit"; return false; }
             float above = S.U(S.DynHeight.Value);
-            foreach (var tg in targets)
+            foreach (Character t in targets)
             {
                 // Each queued delegate captures its own target.
-                Character t = tg;
                 Spawns.Enqueue(Name, delegate
                 {
                     // Queued spawns run later, and by then the target may have died or dropped out
@@ -231,9 +226,8 @@ namespace WELDETEC
             if (targets.Count <= 0) { why = "object limit"; return false; }
             float life = S.BanLifetime.Value;
             float above = S.U(S.BanHeight.Value);
-            foreach (var tg in targets)
+            foreach (Character t in targets)
             {
-                Character t = tg;
                 Spawns.Enqueue(Name, delegate
                 {
                     if (!StillFor(t)) return;
@@ -303,7 +297,7 @@ namespace WELDETEC
     class TornadoChaos : Chaos
     {
         // Instance ids of the tornados this add-on spawned.
-        internal static readonly System.Collections.Generic.HashSet<int> Ours = new System.Collections.Generic.HashSet<int>();
+        internal static readonly HashSet<int> Ours = new HashSet<int>();
         /// <summary>
         /// Passed by ref so each picker can see and update its previous choice.
         /// </summary>
@@ -361,11 +355,9 @@ namespace WELDETEC
             // Each spot is searched once, and failures simply lower the count.
             for (int n = 0; n < amount; n++) { Vector3 p; if (Scouts.GroundAway(S.TorMinDist.Value, out p)) spots.Add(p); }
             if (spots.Count == 0) { why = "no free ground far enough from the scouts"; return false; }
-            int perBurst = spots.Count;
             float life = S.TorLifetime.Value;
-            foreach (var sp in spots)
+            foreach (Vector3 pos in spots)
             {
-                Vector3 pos = sp;
                 Spawns.Enqueue(Name, delegate
                 {
                     GameObject go = Net("Tornado", pos, Quaternion.identity);
@@ -423,9 +415,8 @@ namespace WELDETEC
             var targets = PerScout(scouts, S.TumAmount.Value, Spawns.Free());
             if (targets.Count <= 0) { why = "object limit"; return false; }
             float life = S.TumLifetime.Value;
-            foreach (var tg in targets)
+            foreach (Character t in targets)
             {
-                Character t = tg;
                 Spawns.Enqueue(Name, delegate
                 {
                     if (!StillFor(t)) return;
@@ -526,12 +517,11 @@ namespace WELDETEC
             int made = 0;
             var before = new Dictionary<Character, int>();
             foreach (var t in targets) before[t] = Balloons(t);
-            foreach (var target in targets)
+            foreach (Character tc in targets)
             {
                 // [BalAmount] tied balloons per scout.
                 for (int n = 0; n < S.BalAmount.Value; n++)
                 {
-                    Character tc = target;
                     Spawns.Enqueue(Name, delegate
                     {
                         if (tc == null || tc.data.dead) return;
@@ -557,7 +547,6 @@ namespace WELDETEC
                     made++;
                 }
             }
-            int eachWanted = S.BalAmount.Value;
             RunningUntil = Time.time + pop + 2f;
             return true;
         }

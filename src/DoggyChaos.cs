@@ -11,12 +11,10 @@ namespace WELDETEC
     {
         protected static GameObject Room(string item, Vector3 pos, Quaternion rot)
         {
-            GameObject go = null;
             // A position that fails the sanity check spawns nothing and returns null.
             if (!Scouts.Sane(pos)) return null;
-            try { go = PhotonNetwork.InstantiateItemRoom(item, pos, rot, isRoomObject: false); }
+            try { return PhotonNetwork.InstantiateItemRoom(item, pos, rot, isRoomObject: false); }
             catch (Exception) { return null; }
-            return go;
         }
 
         protected static GameObject Net(string prefab, Vector3 pos) => Net(prefab, pos, Quaternion.identity);
@@ -76,7 +74,6 @@ namespace WELDETEC
                     if (!Spawned(go)) return;
                     CountFor(target);
                     Spawns.Track(go, Name, life);
-                    return;
                 });
             }
             return true;
@@ -107,7 +104,6 @@ namespace WELDETEC
                     GameObject go = Net("AntiSphere_Projectile", Torso(target) + Nudge(k, 4f));
                     if (!Spawned(go)) return;
                     CountFor(target);
-                    return;
                 });
             }
             RunningUntil = Time.time + 5f;
@@ -174,7 +170,6 @@ namespace WELDETEC
                             if (a != null && a.ropeInstance != null) { AntiRopeNet.Forget(a.ropeInstance); Spawns.Destroy(a.ropeInstance); }
                             Spawns.Destroy(g);
                         });
-                        return;
                     });
                 });
             }
@@ -302,7 +297,6 @@ namespace WELDETEC
                     CountFor(target);
                     Send.Rpc(go.GetComponent<PhotonView>(), "ForceBuildVine_RPC", RpcTarget.AllBuffered, origin, end, shift, control);
                     Spawns.Track(go, Name, life);
-                    return;
                 });
             }
             return true;
@@ -336,7 +330,6 @@ namespace WELDETEC
                     Send.Rpc(mv, "SetKinematicRPC", RpcTarget.All, false, pos, rot);
                     if (scream) Send.Rpc(mv, "RPC_Scream", RpcTarget.All);
                     Spawns.Track(go, Name, life);
-                    return;
                 });
             return true;
         }
@@ -364,11 +357,11 @@ namespace WELDETEC
                     Vector3 head = Head(target);
                     Vector3 dir = Look(target, true);
                     if (k > 0) dir = Quaternion.Euler(0f, UnityEngine.Random.Range(-90f, 90f), 0f) * dir;
-                    Vector3 pos; int head2blocked = 0;
+                    Vector3 pos;
                     if (away)
                     {
                         // ClearPoint also replaces dir, which then sets the ghost's facing.
-                        pos = Scouts.ClearPoint(head, dir, 20f, 3f, 4f, 1.5f, out dir, out head2blocked);
+                        pos = Scouts.ClearPoint(head, dir, 20f, 3f, 4f, 1.5f, out dir, out _);
                     }
                     else
                     {
@@ -377,7 +370,7 @@ namespace WELDETEC
                     GameObject go = Net("GhostBall", pos, Quaternion.LookRotation(-dir));
                     if (!Spawned(go)) return;
                     CountFor(target);
-                    Peak.GhostBall g = go.GetComponent<Peak.GhostBall>();
+                    GhostBall g = go.GetComponent<GhostBall>();
                     // Without a GhostBall component, the object is tracked for 20 s so it is still
                     // removed.
                     if (g == null) { Spawns.Track(go, Name, 20f); return; }
@@ -405,7 +398,6 @@ namespace WELDETEC
                     try { if (R.GhostSetTarget != null) R.GhostSetTarget.Invoke(g, new object[] { target }); }
                     catch (Exception) { }
                     Spawns.Track(go, Name, track);
-                    return;
                 });
             }
             return true;
@@ -434,7 +426,6 @@ namespace WELDETEC
                     CountFor(target);
                     Send.Rpc(go.GetComponent<PhotonView>(), "SetBeesAngryRPC", RpcTarget.AllBuffered, true);
                     Spawns.Track(go, Name, life);
-                    return;
                 });
             }
             return true;
@@ -481,10 +472,7 @@ namespace WELDETEC
                 if (sort == "Cure-All" || sort == "Pandora")
                 {
                     foreach (Character target in who)
-                    {
-                        Character t = target;
-                        Spawns.Enqueue(Name, () => Burst(sort, t));
-                    }
+                        Spawns.Enqueue(Name, () => Burst(sort, target));
                     continue;
                 }
                 // One item spawned out of sight and fed to every target.

@@ -55,8 +55,7 @@ namespace WELDETEC
 
         private static bool InSafezone(Character c)
         {
-            if (Scouts.InSafezone(c.Center)) return true;
-            return false;
+            return Scouts.InSafezone(c.Center);
         }
 
         // Sends to the body's owner; where the owner is unknown the call goes to everyone.

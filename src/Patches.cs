@@ -73,7 +73,7 @@ internal static class Patches
 
         // ---------- dagger deaths feed the peak safezone ----------
         P(h, typeof(CharacterAfflictions), "RPC_PetrifyInstantly", prefix: nameof(DaggerPetrifyPrefix));
-        P(h, typeof(Peak.PetrifiedScout), "RPC_SpawnPetrifiedScout", prefix: nameof(DaggerStatuePrefix));
+        P(h, typeof(PetrifiedScout), "RPC_SpawnPetrifiedScout", prefix: nameof(DaggerStatuePrefix));
         // Rope sync gate.
         P(h, typeof(RopeSyncer), "ShouldSendData", prefix: nameof(RopeSyncPrefix));
     }
@@ -211,10 +211,9 @@ internal static class Patches
                 : Mathf.Clamp01(__instance.transform.localScale.x / origScale);
             // A weed at speed 1.6, half its original size, with powerMultiplier 1 gives 0.8. Speed
             // 3 at full size clamps to 1.
-            float velFactor = Mathf.Clamp01(rb.linearVelocity.magnitude * scaleK * __instance.powerMultiplier);
-            if (__instance.testFullPower) velFactor = 1f; // "Full Power" dev toggle
+            float factor = Mathf.Clamp01(rb.linearVelocity.magnitude * scaleK * __instance.powerMultiplier);
+            if (__instance.testFullPower) factor = 1f; // "Full Power" dev toggle
 
-            float factor = velFactor;
             if (factor < 0.2f) return; // too weak to count as a hit
 
             // As with the other buffs, only the part above 1 is added. Power 2 at factor 1 adds
@@ -250,7 +249,7 @@ internal static class Patches
             if (power <= 1f && !dastardly) return; // everything off = stock
 
             Collider[] hits = Physics.OverlapSphere(__instance.transform.position, __instance.range,
-                (int)HelperFunctions.GetMask(__instance.mask));
+                HelperFunctions.GetMask(__instance.mask));
 
             // A scout has several ragdoll colliders. The set makes each scout take the push once
             // per explosion.

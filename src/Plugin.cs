@@ -146,11 +146,11 @@ namespace WELDETEC
         }
 
         // The first few frames of a stack trace - enough to find the throw without filling the log.
-        internal static string Top(System.Exception e)
+        internal static string Top(Exception e)
         {
             string s = e == null ? null : e.StackTrace;
             if (string.IsNullOrEmpty(s)) return "?";
-            var lines = new System.Collections.Generic.List<string>();
+            var lines = new List<string>();
             foreach (string raw in s.Split('\n'))
             {
                 string t = raw.Trim();
@@ -212,10 +212,7 @@ namespace WELDETEC
             // progress and end. Each one is wrapped on its own, so one failing does not skip the
             // rest.
             foreach (Chaos c in _chaos)
-            {
-                Chaos cc = c;
-                Safe("tick " + c.Name, delegate { cc.Tick(); });
-            }
+                Safe("tick " + c.Name, delegate { c.Tick(); });
             Safe("weather", Weather.Tick);
             if (!S.Enabled.Value) return;
             if (Time.time < _holdUntil) return;
@@ -322,10 +319,9 @@ namespace WELDETEC
                     if (pick <= 0f) { chosen = x; break; }
                 }
                 string why = null; bool ok = false;
-                Chaos run = chosen;
-                Safe("start " + run.Name, delegate { ok = run.Start(out why); });
-                if (ok) return run;
-                skipped.Add(run.Name + " rolled but: " + (why ?? "threw, see warning"));
+                Safe("start " + chosen.Name, delegate { ok = chosen.Start(out why); });
+                if (ok) return chosen;
+                skipped.Add(chosen.Name + " rolled but: " + (why ?? "threw, see warning"));
                 // A red one that fails to start is dropped and the draw repeats among the rest, so
                 // each is tried at most once per roll.
                 red.Remove(chosen);
@@ -403,16 +399,15 @@ namespace WELDETEC
                         if (pick <= 0f) { chosen = c; break; }
                     }
                     string why = null; bool ok = false;
-                    Chaos run = chosen;
-                    Safe("start " + run.Name, delegate { ok = run.Start(out why); });
+                    Safe("start " + chosen.Name, delegate { ok = chosen.Start(out why); });
                     if (!ok)
                     {
                         // Normally that is a chaos with nothing to do (no scoutmaster, wrong map, no
                         // target). If it threw instead, its own warning is the real record.
-                        skipped.Add(run.Name + " rolled but: " + (why ?? "threw, see warning") + (why == "no target" ? " (" + Scouts.ExplainTargets(false) + ")" : ""));
+                        skipped.Add(chosen.Name + " rolled but: " + (why ?? "threw, see warning") + (why == "no target" ? " (" + Scouts.ExplainTargets(false) + ")" : ""));
                         eligible.Remove(chosen); continue;
                     }
-                    winner = run;
+                    winner = chosen;
                 }
                 // When nothing more can start, the roll ends with fewer than want.
                 if (winner == null) break;
@@ -420,8 +415,7 @@ namespace WELDETEC
                 names.Add(winner.Name + " (" + winner.Color.ToString().ToLower() + ")");
             }
             // Any start at all counts as success, and that schedules the next full interval.
-            if (names.Count > 0) return true;
-            return false;
+            return names.Count > 0;
         }
     }
 }

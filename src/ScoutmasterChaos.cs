@@ -234,8 +234,7 @@ namespace WELDETEC
                 R.SmThrowing(_sm) = true;
                 try { if (R.SmEvilDir != null) R.SmEvilDir.Invoke(_sm, null); } catch (Exception) { }
                 Forces.Shake(victim, 15f);
-                Character v = victim;
-                Spawns.After(3.2f, delegate { Throw(v); });
+                Spawns.After(3.2f, delegate { Throw(victim); });
             }
             return false;
         }
