@@ -127,14 +127,14 @@ namespace WELDETEC
             List<int> counts = Counts(targets);
             float life = S.RopLifetime.Value;
             int gen = _gen;
-            var k_ = new Dictionary<Character, int>();
+            var firstSeen = new Dictionary<Character, int>();
             float span = 0f;
             for (int j = 0; j < targets.Count; j++)
             {
                 Character target = targets[j]; int k = counts[j];
                 // The index is the order in which a scout first appears, so all of one scout's
                 // spawns share one delay; the third distinct scout waits 1 s.
-                if (!k_.TryGetValue(target, out int idx)) { idx = k_.Count; k_[target] = idx; }
+                if (!firstSeen.TryGetValue(target, out int idx)) { idx = firstSeen.Count; firstSeen[target] = idx; }
                 float delay = idx * STAGGER_S;
                 if (delay > span) span = delay;
                 Spawns.After(delay, () =>

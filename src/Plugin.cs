@@ -128,7 +128,7 @@ namespace WELDETEC
 
         // Run a step so one failure can NOT kill the mod: the error is caught, logged at most once every
         // 10 seconds per location (with the first few frames so it is findable in the log), and the rest keeps working.
-        internal static void Safe(string @where, Action a)
+        internal static void Safe(string where, Action a)
         {
             try { a(); }
             catch (Exception e)
@@ -137,10 +137,10 @@ namespace WELDETEC
                 // The first throw at a location is always logged. Later ones are logged only when
                 // more than 10 s have passed since the last logged one, and suppressed ones do not
                 // reset that clock.
-                if (!_errAt.TryGetValue(@where, out when) || Time.time - when > 10f)
+                if (!_errAt.TryGetValue(where, out when) || Time.time - when > 10f)
                 {
-                    _errAt[@where] = Time.time;
-                    Warn(@where + " threw " + e.GetType().Name + ": " + e.Message + " @ " + Top(e));
+                    _errAt[where] = Time.time;
+                    Warn(where + " threw " + e.GetType().Name + ": " + e.Message + " @ " + Top(e));
                 }
             }
         }

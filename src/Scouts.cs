@@ -504,7 +504,7 @@ namespace WELDETEC
             pos = Vector3.zero;
             float min = S.U(Mathf.Max(0f, minM));
             // the current segment, bounded by the campfires behind and ahead of it
-            float BACK = -380f, FRONT = 1700f;
+            float back = -380f, front = 1700f;
             try
             {
                 MapHandler m = Singleton<MapHandler>.Instance;
@@ -513,11 +513,11 @@ namespace WELDETEC
                 // campfire bounds the front. The defaults remain if either is missing or the
                 // lookup throws.
                 if (seg > 0 && seg - 1 < m.segments.Length && m.segments[seg - 1].segmentCampfire != null)
-                    BACK = m.segments[seg - 1].segmentCampfire.transform.position.z;
+                    back = m.segments[seg - 1].segmentCampfire.transform.position.z;
                 if (seg < m.segments.Length && m.segments[seg].segmentCampfire != null)
-                    FRONT = m.segments[seg].segmentCampfire.transform.position.z;
-                // An inverted pair falls back to a 380-long window ahead of BACK.
-                if (FRONT < BACK) FRONT = BACK + 380f;
+                    front = m.segments[seg].segmentCampfire.transform.position.z;
+                // An inverted pair falls back to a 380-long window ahead of the back bound.
+                if (front < back) front = back + 380f;
             }
             catch (Exception) { }
             LastNoHit = LastTooClose = LastSafe = 0;
@@ -525,7 +525,7 @@ namespace WELDETEC
             {
                 // Drops from height 3000, x within ±135, z inset 50 from each bound. With the
                 // defaults, z runs from -330 to 1650.
-                Vector3 start = new Vector3(UnityEngine.Random.Range(-135f, 135f), 3000f, UnityEngine.Random.Range(BACK + 50f, FRONT - 50f));
+                Vector3 start = new Vector3(UnityEngine.Random.Range(-135f, 135f), 3000f, UnityEngine.Random.Range(back + 50f, front - 50f));
                 RaycastHit hit;
                 try { hit = HelperFunctions.GetGroundPosRaycast(start, HelperFunctions.LayerType.TerrainMap); }
                 catch (Exception) { LastNoHit++; continue; }
