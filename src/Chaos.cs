@@ -647,7 +647,7 @@ namespace WELDETEC
         /// <summary>
         /// A cap on zombies alive plus queued for this tag.
         /// </summary>
-        const int MaxAlive = 6;
+        const int MaxAlive = Spawns.MAX_ZOMBIES;
 
         public override bool Start(out string why)
         {

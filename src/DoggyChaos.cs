@@ -192,7 +192,7 @@ namespace WELDETEC
         {
             // Second reports at most once per window of at least one second, so the brake is
             // checked no more often than that.
-            if (AntiRopeNet.Second(out float kbps, out _)) if (kbps > 100f) Despawn();
+            if (AntiRopeNet.Second(out float kbps, out _)) if (kbps > AntiRopeNet.BRAKE_KBPS) Despawn();
         }
     }
 

@@ -140,8 +140,8 @@ namespace WELDETEC
             }
             catch (Exception e)
             {
-                // GIVE_UP_DIST_M serves here as a 10 s gap between repeated target warnings.
-                if (Time.time - _targetWarnAt > GIVE_UP_DIST_M) { _targetWarnAt = Time.time; Plugin.Warn("scoutmaster target: " + e.Message); }
+                // At most one target warning every 10 s.
+                if (Time.time - _targetWarnAt > 10f) { _targetWarnAt = Time.time; Plugin.Warn("scoutmaster target: " + e.Message); }
             }
         }
 
